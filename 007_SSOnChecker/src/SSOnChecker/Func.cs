@@ -1,0 +1,4 @@
+namespace SSOnChecker
+{
+    public delegate T Func<T>();
+}

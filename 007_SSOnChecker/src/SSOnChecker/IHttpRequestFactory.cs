@@ -1,0 +1,9 @@
+using SSOnChecker.Http;
+
+namespace SSOnChecker
+{
+    public interface IHttpRequestFactory
+    {
+        IHttpRequest BuildRequest();
+    }
+}
