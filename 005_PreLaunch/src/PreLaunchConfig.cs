@@ -307,7 +307,7 @@ namespace PreLaunch
                 {
                     foreach (String subkey in dazzleKey.GetSubKeyNames())
                     {
-                        if (subkey.Contains(PRELAUNCH_RESOURCE_NAME_PREFIX))
+                        if (subkey.IndexOf(PRELAUNCH_RESOURCE_NAME_PREFIX, StringComparison.OrdinalIgnoreCase) != -1) // key names are case-insensitive
                         {
                             prelaunchKey = dazzleKey.OpenSubKey(subkey, true);
                             if (prelaunchKey != null)

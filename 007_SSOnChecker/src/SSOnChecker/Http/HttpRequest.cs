@@ -55,6 +55,7 @@ namespace SSOnChecker.Http
 
             var request = (HttpWebRequest)WebRequest.Create(Url);
             request.Method = Method;
+            request.AllowAutoRedirect = false; // a 300 answer carries the token choices; Mono would fail it as an ambiguous redirect
             request.Accept = Accept;
             request.UserAgent = string.Format("ObrotroReceiver Windows/{0} SSOnChecker", Environment.OSVersion.Version);
             request.ContentType = ContentType;
