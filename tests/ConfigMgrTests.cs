@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Tests
 {
-    public class ConfigMgrTests : IDisposable
+    public class ConfigMgrTests : RegistryTest
     {
         private const string Enumeration =
             "<resources time=\"2026-12-18 10:20:30Z\" status=\"Success\">" +
@@ -20,10 +20,11 @@ namespace Tests
 
         private static readonly string HandlerKey = IntPtr.Size == 8 ? @"SOFTWARE\Wow6432Node\Obrotro\ConfigMgr" : @"SOFTWARE\Obrotro\ConfigMgr";
 
-        public void Dispose()
+        public override void Dispose()
         {
             ConfigMgrDetection.SetOverrideIsXenAppDTClientHandlerInstalled(null);
             Reg.Delete(Registry.LocalMachine, HandlerKey);
+            base.Dispose();
         }
 
         private static T ThroughStream<T>(Action<Stream> serialize, Func<Stream, T> deserialize)

@@ -10,16 +10,17 @@ using Xunit;
 
 namespace Tests
 {
-    public class DummyProviderTests : IDisposable
+    public class DummyProviderTests : RegistryTest
     {
         private const string Parent = @"Software\ObrotroTests\Sites";
         private readonly GlobalState state = new GlobalState();
         private readonly RegistryKey parent = Registry.CurrentUser.CreateSubKey(Parent);
 
-        public void Dispose()
+        public override void Dispose()
         {
             parent.Close();
             Reg.Delete(Registry.CurrentUser, @"Software\ObrotroTests");
+            base.Dispose();
         }
 
         private TestProvider CreateStore(string name)

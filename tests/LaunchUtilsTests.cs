@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Tests
 {
-    public class LaunchUtilsTests : IDisposable
+    public class LaunchUtilsTests : RegistryTest
     {
         private const string PnaKey = @"Software\Obrotro\Program Neighborhood Agent";
         private readonly string dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "LaunchUtilsTests-" + Guid.NewGuid())).FullName;
@@ -25,10 +25,11 @@ namespace Tests
             CCM.DisconnectAllSessions("sdk");
         }
 
-        public void Dispose()
+        public override void Dispose()
         {
             Reg.Delete(Registry.CurrentUser, PnaKey);
             Directory.Delete(dir, true);
+            base.Dispose();
         }
 
         private string Generate(string content, string cmdline, out string file)

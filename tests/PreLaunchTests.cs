@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Tests
 {
-    public class PreLaunchTests : IDisposable
+    public class PreLaunchTests : RegistryTest
     {
         private const string PrelaunchKey = @"SOFTWARE\Obrotro\ICA Client\Prelaunch";
         private const string Resource = "Prelaunch_Tests";
@@ -15,10 +15,11 @@ namespace Tests
             Dazzle.Config.PreLaunchIsEnabled = true;
         }
 
-        public void Dispose()
+        public override void Dispose()
         {
             Reg.Delete(Registry.LocalMachine, @"SOFTWARE\Obrotro\ICA Client");
             Reg.Delete(Registry.CurrentUser, @"SOFTWARE\Obrotro\ICA Client", @"SOFTWARE\Obrotro\Dazzle\" + Resource, @"SOFTWARE\Obrotro\Dazzle\Other");
+            base.Dispose();
         }
 
         private static void Configure(RegistryKey hive, string state, string schedule = null, string userOverride = "0")

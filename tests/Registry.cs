@@ -1,3 +1,5 @@
+using System;
+using System.Collections.Generic;
 using Microsoft.Win32;
 using Xunit;
 
@@ -26,6 +28,38 @@ namespace Tests
             {
                 hive.DeleteSubKeyTree(path, false);
             }
+        }
+    }
+
+    /// <summary>After each test, deletes the top keys that the test or the code it ran made.</summary>
+    public abstract class RegistryTest : IDisposable
+    {
+        private static readonly string[] CurrentUserRoots = { @"Software\Obrotro", @"Software\ObrotroTests", @"Software\ObrotroEnvInfoTests" };
+        private static readonly string[] LocalMachineRoots = { @"Software\Obrotro", @"Software\Wow6432Node", @"Software\Policies", @"Software\Microsoft", "SYSTEM" };
+        private readonly List<KeyValuePair<RegistryKey, string>> made = new List<KeyValuePair<RegistryKey, string>>();
+
+        protected RegistryTest()
+        {
+            Note(Registry.CurrentUser, CurrentUserRoots);
+            Note(Registry.LocalMachine, LocalMachineRoots);
+        }
+
+        private void Note(RegistryKey hive, string[] roots)
+        {
+            foreach (string root in roots)
+            {
+                using (RegistryKey key = hive.OpenSubKey(root))
+                {
+                    if (key == null)
+                        made.Add(new KeyValuePair<RegistryKey, string>(hive, root));
+                }
+            }
+        }
+
+        public virtual void Dispose()
+        {
+            foreach (var key in made)
+                Reg.Delete(key.Key, key.Value);
         }
     }
 }

@@ -13,7 +13,7 @@ using Xunit;
 
 namespace Tests
 {
-    public class SSOnCheckerTests : IDisposable
+    public class SSOnCheckerTests : RegistryTest
     {
         private const string Sites = @"Software\Obrotro\Dazzle\Sites";
         private const string Install = @"SOFTWARE\Obrotro\Install\SSON";
@@ -21,12 +21,13 @@ namespace Tests
         private static readonly ResourceManager Resources = new ResourceManager("SSOnChecker.Strings", typeof(SSOnCheckerPlugin).Assembly);
         private static int storePort;
 
-        public void Dispose()
+        public override void Dispose()
         {
             Reg.Delete(Registry.CurrentUser, Sites);
             Reg.Delete(Registry.LocalMachine, Sites, Install, @"Software\Obrotro\ICA Client", ProviderOrder, @"Software\Policies\Obrotro");
             Environment.SetEnvironmentVariable("URLMON_POLICY_1_1A00", null);
             Environment.SetEnvironmentVariable("URLMON_POLICY_3_1A00", null);
+            base.Dispose();
         }
 
         private static string Text(string name)
