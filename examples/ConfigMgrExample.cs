@@ -27,6 +27,7 @@ namespace Examples
             switch (args[0])
             {
                 case "enumeration":
+                    Console.WriteLine("Status: {0}", EnumerationResponseDto.Deserialize(xml).Status);
                     var enumeration = new EnumerationResponseDto(EnumerationResponseDto.Deserialize(xml).ToEnumerationResponse());
                     Console.WriteLine(enumeration.SerializeToUTFLessXml());
                     enumeration.Serialize(stream);
