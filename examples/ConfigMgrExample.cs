@@ -27,8 +27,9 @@ namespace Examples
             switch (args[0])
             {
                 case "enumeration":
-                    Console.WriteLine("Status: {0}", EnumerationResponseDto.Deserialize(xml).Status);
-                    var enumeration = new EnumerationResponseDto(EnumerationResponseDto.Deserialize(xml).ToEnumerationResponse());
+                    var read = EnumerationResponseDto.Deserialize(xml);
+                    Console.WriteLine("Status: {0}", read.Status);
+                    var enumeration = new EnumerationResponseDto(read.ToEnumerationResponse());
                     Console.WriteLine(enumeration.SerializeToUTFLessXml());
                     enumeration.Serialize(stream);
                     break;

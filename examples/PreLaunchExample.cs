@@ -3,7 +3,7 @@ using PreLaunch;
 
 namespace Examples
 {
-    /// <summary>prelaunch on|off [set NAME | executed NAME | reset]: sets the host's setting, then calls the API.</summary>
+    /// <summary>prelaunch on|off [set NAME | reset NAME]: sets the host's setting, then calls the API and reads NAME's flag back.</summary>
     public static class PreLaunchExample
     {
         public static int Run(string[] args)

@@ -27,12 +27,10 @@ namespace Dazzle.ResourceProvider
 
     public abstract class ProviderBase : IProvider, INotifyPropertyChanged
     {
-        protected readonly IGlobalState Global;
         private readonly Tracer tracer;
 
         protected ProviderBase(IGlobalState global, RegistryKey key, Tracer tracer)
         {
-            Global = global;
             this.tracer = tracer;
             // key.Name is "HKEY_CURRENT_USER\<path>"; keep the path under the hive
             RegistryKeyUnderCU = key.Name.Substring(key.Name.IndexOf('\\') + 1);

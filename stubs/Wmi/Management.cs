@@ -135,11 +135,6 @@ namespace System.Management
             this.objects = objects;
         }
 
-        public int Count
-        {
-            get { return objects.Count; }
-        }
-
         public IEnumerator<ManagementObject> GetEnumerator()
         {
             return objects.GetEnumerator();
