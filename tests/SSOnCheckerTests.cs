@@ -233,7 +233,7 @@ namespace Tests
             Environment.SetEnvironmentVariable(variable, policy);
 
             List<TestInfo> infos;
-            var result = RunAll(out infos)[infos[infos.Count - 2].Name];
+            var result = RunAll(out infos)[String.Format(Text("Test_StoreInternetSettings_0"), "S (http://" + host + "/sf/resources)")];
 
             Assert.Equal(code, result.Code);
         }
