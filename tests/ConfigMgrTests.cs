@@ -103,6 +103,7 @@ namespace Tests
 
             Assert.Contains("<availableApplications />", xml);
             Assert.Empty(new InstallResponseDto(new InstallResponse()).InstallResults);
+            Assert.Empty(new UninstallResponseDto().ToUninstallResponse().Errors);
         }
 
         [Fact]

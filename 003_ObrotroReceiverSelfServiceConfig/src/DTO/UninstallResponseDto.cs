@@ -41,6 +41,8 @@ namespace Obrotro.Receiver.SelfService.ConfigMgr.Communication.Implementation.DT
 
         public UninstallResponseDto()
         {
+            UninstallResults = new List<UninstallResultDto>();
+            Errors = new List<String>();
         }
 
         public UninstallResponseDto(UninstallResponse uninstallResponse)
