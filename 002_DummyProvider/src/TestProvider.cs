@@ -78,10 +78,8 @@ namespace DummyProvider
                     {
                         using (RegistryKey key = Registry.CurrentUser.OpenSubKey(RegistryKeyUnderCU, true))
                         {
-                            if (key == null)
-                                return;
-
-                            key.SetValue("enabledByAdmin", _enabledByAdmin.ToString());
+                            if (key != null)
+                                key.SetValue("enabledByAdmin", _enabledByAdmin.ToString());
                         }
                     }
 
@@ -113,10 +111,8 @@ namespace DummyProvider
                     {
                         using (RegistryKey key = Registry.CurrentUser.OpenSubKey(RegistryKeyUnderCU, true))
                         {
-                            if (key == null)
-                                return;
-
-                            key.SetValue("enabledUserOverride", _enabledUserOverride.ToString());
+                            if (key != null)
+                                key.SetValue("enabledUserOverride", _enabledUserOverride.ToString());
                         }
                     }
                     catch (Exception ex)
