@@ -86,17 +86,18 @@ namespace Tests
         }
 
         [Theory]
-        [InlineData(true, true)]
-        [InlineData(false, false)]
-        public void ScheduleCountsSecondsToTodaysSlot(bool slotToday, bool expected)
+        [InlineData(true, "23:59:59", true)]
+        [InlineData(false, "23:59:59", false)]
+        [InlineData(true, "00:00:00", false)] // already past today
+        public void ScheduleCountsSecondsToTodaysSlot(bool slotToday, string at, bool expected)
         {
-            string inAnHour = (DateTime.Now.TimeOfDay + TimeSpan.FromHours(1)).ToString(@"hh\:mm\:ss");
-            Configure(Registry.LocalMachine, "2", inAnHour + "|" + Slots(slotToday));
+            Configure(Registry.LocalMachine, "2", at + "|" + Slots(slotToday));
 
             double time;
             Assert.Equal(expected, Process(out time));
+            double left = (TimeSpan.Parse(at) - DateTime.Now.TimeOfDay).TotalSeconds;
             if (expected)
-                Assert.InRange(time, 3590, 3600);
+                Assert.InRange(time, left, left + 10);
             else
                 Assert.Equal(-1, time);
         }

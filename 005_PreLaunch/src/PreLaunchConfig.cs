@@ -152,6 +152,7 @@ namespace PreLaunch
 
         private static PreLaunchState GetRootKeyForPreLaunch(out IRegistryKey key)
         {
+            key = null;
             try
             {
                 key = 
@@ -173,6 +174,8 @@ namespace PreLaunch
             }
             catch (Exception)
             {
+                if (key != null)
+                    key.Close();
                 key = null;
                 Dazzle.DB.Tracer.Misc.Trace(
                        "GetRootKeyForPreLaunch: Exception caught, returning PreLaunchState.Disabled");
@@ -210,8 +213,8 @@ namespace PreLaunch
 
                 if (DayNow == 0)//for sunday
                     DayNow = 7;
-                /// Check whether today is one of the scheduled days
-                if (Slot[DayNow - 1] == "1")
+                /// Check whether today is one of the scheduled days and the time is still to come
+                if (Slot[DayNow - 1] == "1" && AdminTime.TimeOfDay >= TimeNow.TimeOfDay)
                 {
                     DateTime tempTime = AdminTime - TimeNow.TimeOfDay;
                     finalTimeForPreLaunch = tempTime.TimeOfDay.TotalSeconds;
@@ -224,7 +227,7 @@ namespace PreLaunch
                 {
                     finalTimeForPreLaunch = PRELAUNCH_INVALID_TIME;
                     Dazzle.DB.Tracer.Misc.Trace(
-                        "CalculatePreLaunchTime: returning false, Not scheduled for today");
+                        "CalculatePreLaunchTime: returning false, Not scheduled for the rest of today");
                 }
             }
             catch (Exception)
@@ -257,6 +260,8 @@ namespace PreLaunch
                         String preLaunchDummyResourcePath = @"SOFTWARE\Obrotro\Dazzle\" + prelaunchResourceName;
 
                         /// open the registry to write prelaunch executed state
+                        if (dataKey != null)
+                            dataKey.Close();
                         dataKey = Dazzle.Install.Env.Registry.CurrentUser.OpenSubKey(preLaunchDummyResourcePath, true);
                         if (dataKey == null)
                             dataKey = Dazzle.Install.Env.Registry.CurrentUser.CreateSubKey(preLaunchDummyResourcePath);
