@@ -32,6 +32,7 @@ namespace Tests
                 Event("System", 0, "sys now") + Event("System", 2, "sys two days") + Event("Security", 0, "sec now") + "</instances>");
             File.WriteAllText(config, "<Config>" +
                 "<Item CommandType=\"WMI_EVENTLOG\" Text=\"Application Event Log\" Days=\"3\" />" +
+                "<Item CommandType=\"WMI_EVENTLOG\" Text=\"System Event Log\" />" +
                 "<Item CommandType=\"API\" Name=\"Tests\" Text=\"All\" Key=\"HKEY_CURRENT_USER\\" + TestKey + "\" Recurse=\"True\" GetValue=\"True\" />" +
                 "<Item CommandType=\"API\" Name=\"Tests\" Text=\"Top\" Key=\"HKEY_CURRENT_USER\\" + TestKey + "\" Recurse=\"False\" GetValue=\"True\" />" +
                 "</Config>");
@@ -73,6 +74,10 @@ namespace Tests
             string log = Read("EnvInfo.log", other);
             Assert.Contains("Use Default", log);
             Assert.Contains("ApplicationEventLog Days = 1", log);
+
+            string locked = Path.Combine(root, "locked");
+            Directory.CreateDirectory(Path.Combine(locked, "EnvInfo.log"));
+            Assert.ThrowsAny<Exception>(() => new GalretiaEnvInfo(locked, config));
         }
 
         [Fact]
@@ -150,7 +155,7 @@ namespace Tests
         [Fact]
         public void EnvironmentVariablesAndHotfixesFromWmi()
         {
-            var info = new GalretiaEnvInfo(output, config);
+            var info = new GalretiaEnvInfo(output, null);
             info.CollectEnvVariables();
             info.CollectMSFTHotfix();
 
@@ -207,7 +212,8 @@ namespace Tests
         [InlineData("a,b", "\"a,b\"")]
         [InlineData("say \"hi\"", "\"say \"\"hi\"\"\"")]
         [InlineData("l1\r\nl2", "\"l1\r\nl2\"")]
-        [InlineData("a\rb", "ab")]
+        [InlineData("a\rb", "\"a\rb\"")]
+        [InlineData("a\nb", "\"a\nb\"")]
         [InlineData("end\r", "\"end\r\"")]
         public void ConvertToCsvRules(string value, string expected)
         {

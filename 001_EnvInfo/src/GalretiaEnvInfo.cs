@@ -54,7 +54,7 @@ namespace EnvInfo
             catch (Exception e)
             {
                 System.Console.WriteLine(e.Message);
-                return;
+                throw;
             }
 
             if (dir != null)
@@ -69,6 +69,7 @@ namespace EnvInfo
                     configFile = config;
 
                     XmlTextReader textReader = null;
+                    int days;
                     try
                     {
                         textReader = new XmlTextReader(configFile);
@@ -80,15 +81,15 @@ namespace EnvInfo
                                 switch (textReader.GetAttribute("Text"))
                                 {
                                     case "Application Event Log":
-                                        int.TryParse(textReader.GetAttribute("Days"), out daysAppEvntLog);
+                                        if (int.TryParse(textReader.GetAttribute("Days"), out days)) daysAppEvntLog = days;
                                         this.TraceLogLine("ApplicationEventLog Days = " + daysAppEvntLog);
                                         break;
                                     case "System Event Log":
-                                        int.TryParse(textReader.GetAttribute("Days"), out daysSysEvntLog);
+                                        if (int.TryParse(textReader.GetAttribute("Days"), out days)) daysSysEvntLog = days;
                                         this.TraceLogLine("SystemEventLog Days = " + daysSysEvntLog);
                                         break;
                                     case "Security Event Log":
-                                        int.TryParse(textReader.GetAttribute("Days"), out daysSecuEvntLog);
+                                        if (int.TryParse(textReader.GetAttribute("Days"), out days)) daysSecuEvntLog = days;
                                         this.TraceLogLine("SecurityEventLog Days = " + daysSecuEvntLog);
                                         break;
                                     default:
@@ -114,10 +115,9 @@ namespace EnvInfo
                     this.TraceLogLine("SystemEventLog Days = " + daysSysEvntLog);
                     this.TraceLogLine("SecurityEventLog Days = " + daysSecuEvntLog);
                 }
-                mos = new ManagementObjectSearcher();
-                mc = new ManagementClass();
-
             }
+            mos = new ManagementObjectSearcher();
+            mc = new ManagementClass();
         }
 
         private int daysAppEvntLog = 1;
@@ -132,7 +132,7 @@ namespace EnvInfo
             Boolean bNeedQuotes;
 
             int i;
-            char c, d;
+            char c;
             try
             {
                 bNeedQuotes = false;
@@ -149,26 +149,14 @@ namespace EnvInfo
                         bNeedQuotes = true; // must wrap in quotes
                         strBuild.Append("\"\""); // quotes escaped by pairs of quotes
                     }
-                    else if (c == '\r')
+                    else if (c == '\r' || c == '\n')
                     {
-                        if (i + 1 == strTmp.Length)
-                        {
-                            bNeedQuotes = true;
-                            strBuild.Append(c); // is a CR, must wrap in quotes
-                        }
-                        else
-                        {
-                            d = strTmp[i + 1];
-                            if (d == '\n')
-                            {
-                                bNeedQuotes = true; // is a CRLF, must wrap in quotes
-                                strBuild.Append(c); // need to append CR, since CRLF negated
-                            }
-                        }
+                        bNeedQuotes = true; // is a CR or LF, must wrap in quotes
+                        strBuild.Append(c);
                     }
                     else
                     {
-                        // is normal character, append (known is not CRLF)
+                        // is normal character, append (known is not CR or LF)
                         strBuild.Append(c);
                     }
                 }
@@ -522,6 +510,7 @@ namespace EnvInfo
             TraceLogLine("GetWMIObjectsInOneCsvFile_v2 Enter: strScope:{0}, strSearch:{1} ",
                 strScope, strSearch);
 
+            ManagementObjectCollection moc = null;
             StreamWriter fout = null;
             try
             {
@@ -547,7 +536,6 @@ namespace EnvInfo
                 enumerationOptions.ReturnImmediately = true;
                 enumerationOptions.Timeout = timeoutWMI;
 
-                ManagementObjectCollection moc = null;
                 lock (lock_mc)
                 {
                     mc.Scope = managementScope;
@@ -602,6 +590,7 @@ namespace EnvInfo
                 TraceEx(e, System.Reflection.MethodBase.GetCurrentMethod().ToString());
                 TraceLogLine("strScope: {0}, strSearch: {1}", strScope, strSearch);
                 if (fout != null) { fout.Close(); }
+                if (moc != null) { moc.Dispose(); }
             }
             TraceLogLine("GetWMIObjectsInOneCsvFile_v2 Exit: strScope:{0}, strSearch:{1} ",
                 strScope, strSearch);
@@ -724,7 +713,7 @@ namespace EnvInfo
             catch (Exception e)
             {
                 if (fout != null) { fout.Close(); }
-                System.Diagnostics.Trace.WriteLine(e.Message);
+                TraceEx(e, System.Reflection.MethodBase.GetCurrentMethod().ToString());
             }
             TraceLogLine("GetBin Exit ");
         }
