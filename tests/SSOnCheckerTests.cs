@@ -214,10 +214,17 @@ namespace Tests
             probe.Start();
             int closed = ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
-            Site(Registry.CurrentUser, "s", "ds", "S", "http://127.0.0.1:" + closed + "/sf/resources");
+            string url = "http://127.0.0.1:" + closed;
+            Site(Registry.CurrentUser, "s", "ds", "S", url + "/sf/resources");
+            Site(Registry.CurrentUser, "p", "pna", "P", url + "/pna/config.xml");
 
-            List<TestInfo> infos;
-            Assert.Equal(Text("Detail_StoreUnreachable"), RunAll(out infos)[infos.Last().Name].Message);
+            var checker = new SSOnCheckerPlugin();
+            for (int run = 0; run < 2; run++) // the host lists the tests before each run: a store that did not answer is asked again
+            {
+                checker.GetTestsInfo();
+                foreach (string store in new[] { "S (" + url + "/sf/resources)", "P (" + url + "/pna/config.xml)" })
+                    Assert.Equal(Text("Detail_StoreUnreachable"), checker.RunTest(String.Format(Text("Test_StoreAuthMethod_0"), store)).Message);
+            }
         }
 
         // localhost is in the intranet zone, 127.0.0.1 in the Internet zone (Mono's zones)

@@ -64,7 +64,6 @@ namespace SSOnChecker
             {
                 return;
             }
-            hasDiscoveryRun = true;
 
             var request = Dependencies.Http.BuildRequest();
             request.Url = url;
@@ -83,6 +82,7 @@ namespace SSOnChecker
             {
                 throw new CheckerException("Could not parse config.xml");
             }
+            hasDiscoveryRun = true; // only once the methods are known: a store that failed is asked again
         }
     }
 }

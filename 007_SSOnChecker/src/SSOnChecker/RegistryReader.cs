@@ -41,7 +41,7 @@ namespace SSOnChecker
 
         public T GetValueOrDefault<T>(string key, string valueName, T defaultValue)
         {
-            var result = (T)Microsoft.Win32.Registry.GetValue(key, valueName, defaultValue);
+            var result = (T)(Microsoft.Win32.Registry.GetValue(key, valueName, defaultValue) ?? defaultValue); // null when the key does not exist
             return result;
         }
 

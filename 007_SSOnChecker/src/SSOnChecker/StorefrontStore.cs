@@ -61,7 +61,6 @@ namespace SSOnChecker
             {
                 return;
             }
-            hasDiscoveryRun = true;
 
             var request = Dependencies.Http.BuildRequest();
             request.Method = "GET";
@@ -79,11 +78,13 @@ namespace SSOnChecker
                         if (response.Body.Contains(@"resources xmlns=""http://obrotro.com/delivery-services/2-0/resources"""))
                         {
                             discoveredMethods = new List<string> { "anonymous" };
+                            hasDiscoveryRun = true;
                             return;
                         }
                         throw new CheckerException("Unexpected http code: " + response.HttpCode);
                     case HttpStatusCode.MultipleChoices:
                         discoveredMethods = ParseAuthMethodsFromChoicesResponse(response);
+                        hasDiscoveryRun = true;
                         return;
                     case HttpStatusCode.Unauthorized:
                         var authHeader = Utils.GetValueOrDefault<string, string>(response.Headers, @"WWW-Authenticate");

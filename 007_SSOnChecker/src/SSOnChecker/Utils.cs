@@ -32,11 +32,12 @@ namespace SSOnChecker
             {
                 XmlTextReader tReader = new XmlTextReader(reader);
                 tReader.XmlResolver = null; // ignore DTD, fix security scan bug
+                tReader.DtdProcessing = DtdProcessing.Ignore; // the DTD is skipped, so no entity it declares is expanded
 
                 // Configuration to be used when reading xml
                 XmlReaderSettings settings = new XmlReaderSettings();
                 settings.ValidationType = ValidationType.None;
-                settings.ProhibitDtd = false; // DTDs are allowed, external resources are not resolved
+                settings.ProhibitDtd = false; // DTDs are allowed (the text reader skips them), external resources are not resolved
 
                 XmlReader rdr = XmlReader.Create(tReader, settings);
 

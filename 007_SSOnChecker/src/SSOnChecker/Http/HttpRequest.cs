@@ -80,7 +80,7 @@ namespace SSOnChecker.Http
             {
                 r = (HttpWebResponse)request.GetResponse();
             }
-            catch (WebException e)
+            catch (WebException e) when (e.Response != null) // with no response at all, the network error itself goes to the caller
             {
                 r = (HttpWebResponse)e.Response; // Error responses such as 401 still carry headers and body
             }

@@ -23,7 +23,7 @@ namespace Obrotro.DeliveryServices.ClientAuth
                 MatchCollection matches = PairParser.parsePairsRegex.Matches(pairContainingString);
                 foreach (Match match in matches)
                 {
-                    result.Add(match.Groups["KeyName"].Value, match.Groups["KeyValue"].Value);
+                    result[match.Groups["KeyName"].Value] = match.Groups["KeyValue"].Value; // a repeated key keeps its last value
                 }
             }
             return result;
