@@ -1,4 +1,4 @@
-// Stand-in for the Windows Update Agent interop declarations (namespace WUApiLib), only the members 001 calls.
+// Stand-in for the Windows Update Agent interop declarations (namespace WUApiLib), only the members EnvInfo calls.
 // Nothing here is activated: under Mono, Type.GetTypeFromProgID("Microsoft.Update.Session") throws first.
 using System;
 

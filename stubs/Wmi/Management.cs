@@ -1,4 +1,4 @@
-// Stand-in for WMI, the Windows management service (the System.Management types that 001 calls).
+// Stand-in for WMI, the Windows management service (the System.Management types that EnvInfo calls).
 // It answers from a repository folder named by the environment variable WMI_REPOSITORY: one file <class>.xml per class
 // (name matched regardless of case), each instance an element whose attributes are its properties.
 // Queries: Select * From <class> [Where <property> = '<value>' And <property> >= '<value>' ...], compared as ordinal strings.

@@ -1,4 +1,4 @@
-/* Stand-in for the two kernel32.dll functions that 006 calls. The ANSI code page here is Latin-1;
+/* Stand-in for the two kernel32.dll functions that DazzleLaunchUtils calls. The ANSI code page here is Latin-1;
    this file system has no short names. Strings arrive as UTF-16. */
 #include <stdint.h>
 
