@@ -813,11 +813,11 @@ namespace EnvInfo
                     while (textReader.Read())
                         if ((textReader.NodeType == XmlNodeType.Element) && (textReader.GetAttribute("CommandType") == "API"))
                         {
-                            string strFolder = textReader.GetAttribute("Name") == null ? "" : textReader.GetAttribute("Name").ToString();
-                            string strFile = textReader.GetAttribute("Text") == null ? "" : textReader.GetAttribute("Text").ToString() + ".csv";
-                            string strKey = textReader.GetAttribute("Key") == null ? null : textReader.GetAttribute("Key").ToString();
-                            bool bRecurse = (textReader.GetAttribute("Recurse") != null && textReader.GetAttribute("Recurse").Equals("True")) ? true : false; ;
-                            bool bGetValue = (textReader.GetAttribute("GetValue") != null && textReader.GetAttribute("GetValue").Equals("True")) ? true : false; ;
+                            string strFolder = textReader.GetAttribute("Name") == null ? "" : textReader.GetAttribute("Name");
+                            string strFile = textReader.GetAttribute("Text") == null ? "" : textReader.GetAttribute("Text") + ".csv";
+                            string strKey = textReader.GetAttribute("Key");
+                            bool bRecurse = textReader.GetAttribute("Recurse") != null && textReader.GetAttribute("Recurse").Equals("True");
+                            bool bGetValue = textReader.GetAttribute("GetValue") != null && textReader.GetAttribute("GetValue").Equals("True");
 
                             if ((strFolder != null) && (strFile != null) && (strKey != null))
                             {
@@ -873,7 +873,7 @@ namespace EnvInfo
                     GetRegistryDetailInOneCsvFile(regKeyLists[i, 1],
                         true, true, Path.Combine(dirPath, regKeyLists[i, 0]),
                         regKeyLists[i, 0] + ".csv",
-                        (regKeyLists[i, 2] == "TRUE") ? true : false);
+                        regKeyLists[i, 2] == "TRUE");
                 } //for
             }
             TraceLogLine("GetRegistryHivesInOneCsvFile Exit");
@@ -1022,29 +1022,29 @@ namespace EnvInfo
 
         public void GetAppEventLogInOneCsvFile(int days, string dirPath, string csvFile)
         {
-            DateTime yestoday = DateTime.Today.AddDays(1 - days).ToUniversalTime();
+            DateTime firstDay = DateTime.Today.AddDays(1 - days).ToUniversalTime();
             this.GetWMIObjectsInOneCsvFile(dirPath, csvFile,
                 @"root\cimv2", @"Select *From" + @" Win32_NTLogEvent Where " +
                 @"LogFile='Application'  And TimeGenerated >='" +
-                string.Format(CultureInfo.InvariantCulture, @"{0:yyyyMMddHHmmss}.000000-000", yestoday) + @"'");
+                string.Format(CultureInfo.InvariantCulture, @"{0:yyyyMMddHHmmss}.000000-000", firstDay) + @"'");
         }
 
         public void GetSystemEventLogInOneCsvFile(int days, string dirPath, string csvFile)
         {
-            DateTime yestoday = DateTime.Today.AddDays(1 - days).ToUniversalTime();
+            DateTime firstDay = DateTime.Today.AddDays(1 - days).ToUniversalTime();
             this.GetWMIObjectsInOneCsvFile(dirPath, csvFile,
                 @"root\cimv2", @"Select *From" + @" Win32_NTLogEvent Where " +
                 @"LogFile='System'  And TimeGenerated >='" +
-                string.Format(CultureInfo.InvariantCulture, @"{0:yyyyMMddHHmmss}.000000-000", yestoday) + @"'");
+                string.Format(CultureInfo.InvariantCulture, @"{0:yyyyMMddHHmmss}.000000-000", firstDay) + @"'");
         }
 
         public void GetSecurityEventLogInOneCsvFile(int days, string dirPath, string csvFile)
         {
-            DateTime yestoday = DateTime.Today.AddDays(1 - days).ToUniversalTime();
+            DateTime firstDay = DateTime.Today.AddDays(1 - days).ToUniversalTime();
             this.GetWMIObjectsInOneCsvFile(dirPath, csvFile,
                 @"root\cimv2", @"Select *From" + @" Win32_NTLogEvent Where " +
                 @"LogFile='Security'  And TimeGenerated >='" +
-                string.Format(CultureInfo.InvariantCulture, @"{0:yyyyMMddHHmmss}.000000-000", yestoday) + @"'");
+                string.Format(CultureInfo.InvariantCulture, @"{0:yyyyMMddHHmmss}.000000-000", firstDay) + @"'");
         }
 
 
@@ -1069,7 +1069,7 @@ namespace EnvInfo
         /// </summary>
         public void CollectRegistryHives()
         {
-            GetRegistryHivesInOneCsvFile((Path.Combine(dirPath, @"Registry")), this.configFile);
+            GetRegistryHivesInOneCsvFile(Path.Combine(dirPath, @"Registry"), this.configFile);
         }
         /// <summary>
         /// Collect SysVar
