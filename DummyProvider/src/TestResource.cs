@@ -148,12 +148,12 @@ namespace DummyProvider
         /// <summary>
         /// Used only by test code for renaming, and only valid on server.
         /// </summary>
-        internal void set_FriendlyName(string p)
+        internal void SetFriendlyName(string p)
         {
             FriendlyName = p;
         }
 
-        internal void set_Description(string p)
+        internal void SetDescription(string p)
         {
             Description = p;
         }

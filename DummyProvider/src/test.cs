@@ -104,11 +104,11 @@ namespace DummyProvider
 
 				if (cmd == "rename") 
 				{
-					a.set_FriendlyName(args[2]);
+					a.SetFriendlyName(args[2]);
 				}
 				else if (cmd == "description") 
 				{
-					a.set_Description(args[2]);
+					a.SetDescription(args[2]);
 				}
 				else if (cmd == "featured") 
 				{
