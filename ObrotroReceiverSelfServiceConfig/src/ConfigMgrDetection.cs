@@ -18,8 +18,7 @@ namespace Obrotro.Receiver.SelfService.ConfigMgr.Communication.Implementation
                     if (sspSettingsKey == null)
                         return null;
                 
-                    var valueString = sspSettingsKey.GetValue("OverrideConfigMgrClientInstalled");
-                    var value = valueString as string;
+                    var value = sspSettingsKey.GetValue("OverrideConfigMgrClientInstalled") as string;
 
                     if (string.IsNullOrEmpty(value))
                         return null;
@@ -75,9 +74,7 @@ namespace Obrotro.Receiver.SelfService.ConfigMgr.Communication.Implementation
                 {
                     return false;
                 }
-                var isInstalledValue = key.GetValue("XenAppDTHandlerInstalled");
-
-                var value = isInstalledValue as string;
+                var value = key.GetValue("XenAppDTHandlerInstalled") as string;
 
                 if (value == null)
                 {
