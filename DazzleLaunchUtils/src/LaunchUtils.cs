@@ -229,7 +229,7 @@ namespace Dazzle.LaunchUtils
 		{
 			try
 			{
-				clientTypes = (clientTypes).Trim(' ', ',', ';', '|').Replace(',', '-').Replace('|', '-').Replace(';', '-').Replace(" ", "");
+				clientTypes = clientTypes.Trim(' ', ',', ';', '|').Replace(',', '-').Replace('|', '-').Replace(';', '-').Replace(" ", "");
 				Process.Start(Config.WebBrowser, Config.ExtensionDownloadWebSitePrefix + Uri.EscapeUriString(clientTypes));
 			}
 			catch (System.Exception exception)
