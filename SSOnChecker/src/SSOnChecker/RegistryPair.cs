@@ -28,8 +28,7 @@ namespace SSOnChecker
                 return false;
             }
 
-            bool isSame = Hive == rhs.Hive && Key == rhs.Key;
-            return isSame;
+            return Hive == rhs.Hive && Key == rhs.Key;
         }
     }
 }

@@ -41,14 +41,12 @@ namespace SSOnChecker
 
         public T GetValueOrDefault<T>(string key, string valueName, T defaultValue)
         {
-            var result = (T)(Microsoft.Win32.Registry.GetValue(key, valueName, defaultValue) ?? defaultValue); // null when the key does not exist
-            return result;
+            return (T)(Microsoft.Win32.Registry.GetValue(key, valueName, defaultValue) ?? defaultValue); // null when the key does not exist
         }
 
         public string GetValueOrEmptyString(string key, string valueName)
         {
-            var result = (Microsoft.Win32.Registry.GetValue(key, valueName, "") as string) ?? "";
-            return result;
+            return (Microsoft.Win32.Registry.GetValue(key, valueName, "") as string) ?? "";
         }
 
         public bool ReadPolicy(string key, string valueName, bool defaultValue)

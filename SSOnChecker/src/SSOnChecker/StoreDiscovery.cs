@@ -74,8 +74,7 @@ namespace SSOnChecker
 
             if (!isPna)
             {
-                IStore storefrontStore = new StorefrontStore(Utils.GetValueOrDefault(values, @"resourcesUrl"), name);
-                return storefrontStore;
+                return new StorefrontStore(Utils.GetValueOrDefault(values, @"resourcesUrl"), name);
             }
 
             return new PnaStore(Utils.GetValueOrDefault(values, @"configUrl"), name);

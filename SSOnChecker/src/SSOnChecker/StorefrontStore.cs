@@ -105,8 +105,7 @@ namespace SSOnChecker
 
         private List<string> ParseAuthMethodsFromChoicesResponse(HttpResponse response)
         {
-            var result = Utils.GetNodesFromXml(response.Body, @"//ns:requesttokenchoices/ns:choices/ns:choice/ns:protocol");
-            return result;
+            return Utils.GetNodesFromXml(response.Body, @"//ns:requesttokenchoices/ns:choices/ns:choice/ns:protocol");
         }
 
         /// <summary>
@@ -131,8 +130,7 @@ namespace SSOnChecker
 </requesttoken>", // Requested-lifetime forces it to give us choices, else it will just default to the most preferred
                 challenge.Realm,
                 challenge.ServiceRootHint);
-            HttpResponse response = tokenRequest.GetResponse();
-            return response;
+            return tokenRequest.GetResponse();
         }
 
         public bool IsPassthroughAllowed()

@@ -63,9 +63,9 @@ namespace SSOnChecker
             using (InternetZoneManager manager = new InternetZoneManager())
             {
                 SecurityZone zone = Zone.CreateFromUrl(url.ToString()).SecurityZone;
-                byte[] yoloPolicy = manager.GetZoneActionPolicy(zone, UrlAction.UserLogon, UrlZoneReg.Default, 4);
+                byte[] policy = manager.GetZoneActionPolicy(zone, UrlAction.UserLogon, UrlZoneReg.Default, 4);
 
-                uint policyValue = BitConverter.ToUInt32(yoloPolicy, 0);
+                uint policyValue = BitConverter.ToUInt32(policy, 0);
                 // For the zone policies thanks to msdn: http://msdn.microsoft.com/en-us/library/ms537183(v=VS.85).aspx
                 if (policyValue == (uint)LogonPolicy.AutomaticLogon)
                 {

@@ -131,10 +131,7 @@ namespace Obrotro.DeliveryServices.ClientAuth
                 return null;
             }
 
-            char[] separator = new char[] { '|' };
-            List<string> dataLocations = new List<string>(locations.Split(separator));
-
-            return dataLocations;
+            return new List<string>(locations.Split('|'));
         }
 
         private static string GetValue(IDictionary<string, string> challengeData, string key)
